@@ -127,6 +127,26 @@ namespace Evravio.Sdk
         }
 
         /// <summary>
+        /// Same as <see cref="T(string, string)"/>, with the fallback text produced by
+        /// <paramref name="fallback"/>, as in the string-table usage above.
+        /// </summary>
+        public static string T(string key, Func<string> fallback)
+        {
+            string text;
+            try
+            {
+                text = fallback?.Invoke();
+            }
+            catch
+            {
+                // A throwing lambda counts as a null fallback, so this call never throws either.
+                text = null;
+            }
+
+            return T(key, text);
+        }
+
+        /// <summary>
         /// Returns the translation for <paramref name="fallback"/> when one
         /// is already cached for the current language. <paramref name="key"/>
         /// selects a per-key translation before falling back to the shared
