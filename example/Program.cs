@@ -32,7 +32,6 @@ Sdk.RegisterAdapter(new ConsoleAdapter());
 Sdk.Init(args[1], new EvravioOptions
 {
     ApiBaseUrl = args[0],
-    Mode = EvravioMode.Manual,
     Logger = (level, message) => Console.WriteLine($"log {level}: {message}")
 });
 

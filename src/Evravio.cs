@@ -720,9 +720,9 @@ namespace Evravio.Sdk
                 return;
             }
 
-            // Only Manual and SemiAuto start the adapter. In any other mode the adapter stays
+            // Magic, Manual and SemiAuto start the adapter. In WebView and ApiOnly the adapter stays
             // registered but is never started.
-            if (options.Mode != EvravioMode.Manual && options.Mode != EvravioMode.SemiAuto)
+            if (options.Mode == EvravioMode.WebView || options.Mode == EvravioMode.ApiOnly)
             {
                 return;
             }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Text.Json;
 
@@ -73,7 +74,7 @@ internal sealed class SettingsStore
     /// Uses the invariant format for ISO dates. The separator is a literal '-', so the value is the
     /// same in every culture.
     /// </summary>
-    private static string UtcToday() => DateTime.UtcNow.ToString("yyyy-MM-dd");
+    private static string UtcToday() => DateTime.UtcNow.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
     private void Load()
     {

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using Xunit;
 
@@ -44,11 +45,21 @@ public sealed class DiskStateTests
         var directory = FakeApi.TempDirectory();
         var settings = new SettingsStore(directory, FakeApi.NoLog);
         settings.SetPersistedLanguage("de");
-        settings.SetQuotaBlockedToday();
+        var culture = CultureInfo.CurrentCulture;
+        try
+        {
+            CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+            settings.SetQuotaBlockedToday();
+            CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
 
-        var reloaded = new SettingsStore(directory, FakeApi.NoLog);
+            var reloaded = new SettingsStore(directory, FakeApi.NoLog);
 
-        Assert.Equal("de", reloaded.PersistedLanguage);
-        Assert.True(reloaded.IsQuotaBlockedToday);
+            Assert.Equal("de", reloaded.PersistedLanguage);
+            Assert.True(reloaded.IsQuotaBlockedToday);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 }

@@ -25,7 +25,6 @@ public sealed class SdkFixture : IDisposable
         var options = new EvravioOptions
         {
             ApiBaseUrl = Api.BaseUrl,
-            Mode = EvravioMode.Manual,
             CacheDirectory = CacheDirectory,
             DefaultLanguage = "en",
             DebounceMs = 10
