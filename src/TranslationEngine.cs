@@ -148,6 +148,12 @@ internal sealed class TranslationEngine
                 var result = await _client.TranslateBatchAsync(batch, target, pageUrl ?? _defaultPageUrl).ConfigureAwait(false);
                 // Partial translations are cached even when the request also reports a failure.
                 var applied = Apply(batch, keys, target, result.Translations);
+                // A transient failure queues the batch's untranslated texts again for the pass after
+                // the backoff; under a client cooldown they are dropped, and the next Enqueue after it
+                // queues them again.
+                for (var i = 0; result.Failure == BatchFailure.Transient && !_client.IsDisabled && i < batch.Count; i++)
+                    if (!_cache.TryGet(target, TextNormalizer.Hash(batch[i]), out _) && !_cache.IsIdentity(target, TextNormalizer.Hash(batch[i])))
+                        _pending.TryAdd(batch[i], new PendingEntry { Key = keys[i], PageUrl = pageUrl });
 
                 if (result.Failure == BatchFailure.None)
                     _consecutiveFailures = 0;

@@ -95,6 +95,24 @@ public sealed class EvravioTests
         Assert.True(SpinWait.SpinUntil(() => File.Exists(keys) && File.ReadAllText(keys).Contains("Menu.Close"), Timeout));
         Assert.Equal("[fr] Close menu", Evravio.T("Menu.Close", () => "Close menu"));
         Assert.Equal(string.Empty, Evravio.T("Menu.Broken", () => throw new InvalidOperationException()));
+
+        // A batch that still fails after the client's three tries is sent again after the 30 s backoff.
+        var failures = 0;
+        _sdk.Api.Answer = (path, body) => path.EndsWith("/batch") && ++failures <= 3 ? (503, "{}", null) : FakeApi.Translate(path, body);
+        using var retried = new ManualResetEventSlim();
+        Action onRetried = () => retried.Set();
+        Evravio.TranslationsUpdated += onRetried;
+        try
+        {
+            Assert.Equal("Close the door", Evravio.T(null, "Close the door"));
+            Assert.True(retried.Wait(TimeSpan.FromSeconds(45)));
+        }
+        finally
+        {
+            Evravio.TranslationsUpdated -= onRetried;
+            _sdk.Api.Answer = FakeApi.Translate;
+        }
+        Assert.Equal("[fr] Close the door", Evravio.T(null, "Close the door"));
     }
 
     [Fact]
