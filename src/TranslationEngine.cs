@@ -151,9 +151,15 @@ internal sealed class TranslationEngine
                 // A transient failure queues the batch's untranslated texts again for the pass after
                 // the backoff; under a client cooldown they are dropped, and the next Enqueue after it
                 // queues them again.
-                for (var i = 0; result.Failure == BatchFailure.Transient && !_client.IsDisabled && i < batch.Count; i++)
-                    if (!_cache.TryGet(target, TextNormalizer.Hash(batch[i]), out _) && !_cache.IsIdentity(target, TextNormalizer.Hash(batch[i])))
-                        _pending.TryAdd(batch[i], new PendingEntry { Key = keys[i], PageUrl = pageUrl });
+                if (result.Failure == BatchFailure.Transient && !_client.IsDisabled)
+                {
+                    for (var i = 0; i < batch.Count; i++)
+                    {
+                        var hash = TextNormalizer.Hash(batch[i]);
+                        if (!_cache.TryGet(target, hash, out _) && !_cache.IsIdentity(target, hash))
+                            _pending.TryAdd(batch[i], new PendingEntry { Key = keys[i], PageUrl = pageUrl });
+                    }
+                }
 
                 if (result.Failure == BatchFailure.None)
                     _consecutiveFailures = 0;
